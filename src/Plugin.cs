@@ -11,6 +11,11 @@ namespace GraveOverhaul
         public const string PluginVersion = "1.2.0";
 
         /// <summary>
+        /// The wallet key of the shards that pay for Refinery Research.
+        /// </summary>
+        public const string ShardId = "tok_shard";
+
+        /// <summary>
         /// Set in Awake before any patching, so the patches and SafeExec can log; it stays null
         /// until then.
         /// </summary>
@@ -22,6 +27,7 @@ namespace GraveOverhaul
             // Applies every [HarmonyPatch] class in this assembly under the plugin GUID.
             new Harmony(PluginGuid).PatchAll();
             Log.LogInfo("GraveOverhaul: gameplay/economy patches applied.");
+            SafeExec.Run("DroneEconomy probe", DroneEconomyPatch.ProbeLog);
         }
     }
 }

@@ -41,138 +41,112 @@ namespace GraveOverhaul
         {
             { MachineKind.Press, new[]
             {
-                new RefineryModDef
-                {
-                    // Brick Press values are flat additions to the press ratio, but the tree still
-                    // shows them as percentages, so 0.15 reads as "+15%".
-                    Id = PressTemper1, Kind = MachineKind.Press, Tier = 1,
-                    NameKey = "graveoverhaul.research.press_temper_1.name", NameFallback = "BRICK PRESS I",
-                    DescKey = "graveoverhaul.research.press_temper_1.desc",
-                    DescFallback = "The board grinds flatter: +0.15 added to every rock's press ratio on hit.",
-                    Value = 0.15f, Price = new Dictionary<string, int> { { Plugin.ShardId, 167 } }, X = 0, Y = 0,
-                },
-                new RefineryModDef
-                {
-                    Id = PressTemper2, Kind = MachineKind.Press, Tier = 2,
-                    NameKey = "graveoverhaul.research.press_temper_2.name", NameFallback = "BRICK PRESS II",
-                    DescKey = "graveoverhaul.research.press_temper_2.desc",
-                    DescFallback = "Harder again: +0.22 press ratio on hit, on top of Brick Press I.",
-                    Value = 0.22f, Price = new Dictionary<string, int> { { Plugin.ShardId, 315 } }, X = 0, Y = 1, Parents = new[] { PressTemper1 },
-                },
+                // Brick Press values are flat additions to the press ratio, but the tree still
+                // shows them as percentages, so 0.15 reads as "+15%".
+                new RefineryModDef(PressTemper1, MachineKind.Press,
+                    "BRICK PRESS I",
+                    "The board grinds flatter: +0.15 added to every rock's press ratio on hit.",
+                    col: 0, row: 0, parents: null,
+                    price: new Dictionary<string, int> { { Plugin.ShardId, 167 } },
+                    value: 0.15f),
+                new RefineryModDef(PressTemper2, MachineKind.Press,
+                    "BRICK PRESS II",
+                    "Harder again: +0.22 press ratio on hit, on top of Brick Press I.",
+                    col: 1, row: 0, parents: new[] { PressTemper1 },
+                    price: new Dictionary<string, int> { { Plugin.ShardId, 315 } },
+                    value: 0.22f),
             } },
 
             { MachineKind.Crusher, new[]
             {
-                new RefineryModDef
-                {
-                    Id = CrusherSpeed1, Kind = MachineKind.Crusher, Tier = 1,
-                    NameKey = "graveoverhaul.research.crusher_speed_1.name", NameFallback = "CRUSHER RATE I",
-                    DescKey = "graveoverhaul.research.crusher_speed_1.desc",
-                    DescFallback = "The ram hits faster: +10% crush rate.",
-                    Value = 0.10f, Price = new Dictionary<string, int> { { Plugin.ShardId, 97 } }, X = 0, Y = 0,
-                },
-                new RefineryModDef
-                {
-                    Id = CrusherSpeed2, Kind = MachineKind.Crusher, Tier = 2,
-                    NameKey = "graveoverhaul.research.crusher_speed_2.name", NameFallback = "CRUSHER RATE II",
-                    DescKey = "graveoverhaul.research.crusher_speed_2.desc",
-                    DescFallback = "Ram it harder: another +12% crush rate on top of Crusher Rate I.",
-                    Value = 0.12f, Price = new Dictionary<string, int> { { Plugin.ShardId, 112 } }, X = 0, Y = 1, Parents = new[] { CrusherSpeed1 },
-                },
+                new RefineryModDef(CrusherSpeed1, MachineKind.Crusher,
+                    "CRUSHER RATE I",
+                    "The ram hits faster: +10% crush rate.",
+                    col: 0, row: 0, parents: null,
+                    price: new Dictionary<string, int> { { Plugin.ShardId, 97 } },
+                    value: 0.10f),
+                new RefineryModDef(CrusherSpeed2, MachineKind.Crusher,
+                    "CRUSHER RATE II",
+                    "Ram it harder: another +12% crush rate on top of Crusher Rate I.",
+                    col: 1, row: 0, parents: new[] { CrusherSpeed1 },
+                    price: new Dictionary<string, int> { { Plugin.ShardId, 112 } },
+                    value: 0.12f),
             } },
 
             { MachineKind.Rebate, new[]
             {
-                new RefineryModDef
-                {
-                    Id = RebateSpeed1, Kind = MachineKind.Rebate, Tier = 1,
-                    NameKey = "graveoverhaul.research.rebate_speed_1.name", NameFallback = "REBATE RATE I",
-                    DescKey = "graveoverhaul.research.rebate_speed_1.desc",
-                    DescFallback = "Quicker joints: +10% rebate rate.",
-                    Value = 0.10f, Price = new Dictionary<string, int> { { Plugin.ShardId, 97 } }, X = 0, Y = 0,
-                },
-                new RefineryModDef
-                {
-                    Id = RebateSpeed2, Kind = MachineKind.Rebate, Tier = 2,
-                    NameKey = "graveoverhaul.research.rebate_speed_2.name", NameFallback = "REBATE RATE II",
-                    DescKey = "graveoverhaul.research.rebate_speed_2.desc",
-                    DescFallback = "Tighter joints: another +12% rebate rate on top of Rebate Rate I.",
-                    Value = 0.12f, Price = new Dictionary<string, int> { { Plugin.ShardId, 112 } }, X = 0, Y = 1, Parents = new[] { RebateSpeed1 },
-                },
+                new RefineryModDef(RebateSpeed1, MachineKind.Rebate,
+                    "REBATE RATE I",
+                    "Quicker joints: +10% rebate rate.",
+                    col: 0, row: 0, parents: null,
+                    price: new Dictionary<string, int> { { Plugin.ShardId, 97 } },
+                    value: 0.10f),
+                new RefineryModDef(RebateSpeed2, MachineKind.Rebate,
+                    "REBATE RATE II",
+                    "Tighter joints: another +12% rebate rate on top of Rebate Rate I.",
+                    col: 1, row: 0, parents: new[] { RebateSpeed1 },
+                    price: new Dictionary<string, int> { { Plugin.ShardId, 112 } },
+                    value: 0.12f),
             } },
 
             { MachineKind.Cutter, new[]
             {
-                new RefineryModDef
-                {
-                    Id = CutterSpeed1, Kind = MachineKind.Cutter, Tier = 1,
-                    NameKey = "graveoverhaul.research.cutter_speed_1.name", NameFallback = "COMPLIANCE RATE I",
-                    DescKey = "graveoverhaul.research.cutter_speed_1.desc",
-                    DescFallback = "Steadier shears: +10% compliance rate.",
-                    Value = 0.10f, Price = new Dictionary<string, int> { { Plugin.ShardId, 97 } }, X = 0, Y = 0,
-                },
-                new RefineryModDef
-                {
-                    Id = CutterSpeed2, Kind = MachineKind.Cutter, Tier = 2,
-                    NameKey = "graveoverhaul.research.cutter_speed_2.name", NameFallback = "COMPLIANCE RATE II",
-                    DescKey = "graveoverhaul.research.cutter_speed_2.desc",
-                    DescFallback = "Cleaner cuts: another +12% compliance rate on top of Compliance Rate I.",
-                    Value = 0.12f, Price = new Dictionary<string, int> { { Plugin.ShardId, 112 } }, X = 0, Y = 1, Parents = new[] { CutterSpeed1 },
-                },
+                new RefineryModDef(CutterSpeed1, MachineKind.Cutter,
+                    "COMPLIANCE RATE I",
+                    "Steadier shears: +10% compliance rate.",
+                    col: 0, row: 0, parents: null,
+                    price: new Dictionary<string, int> { { Plugin.ShardId, 97 } },
+                    value: 0.10f),
+                new RefineryModDef(CutterSpeed2, MachineKind.Cutter,
+                    "COMPLIANCE RATE II",
+                    "Cleaner cuts: another +12% compliance rate on top of Compliance Rate I.",
+                    col: 1, row: 0, parents: new[] { CutterSpeed1 },
+                    price: new Dictionary<string, int> { { Plugin.ShardId, 112 } },
+                    value: 0.12f),
             } },
 
             { MachineKind.Lotto, new[]
             {
-                new RefineryModDef
-                {
-                    Id = LottoSpeed1, Kind = MachineKind.Lotto, Tier = 1,
-                    NameKey = "graveoverhaul.research.lotto_speed_1.name", NameFallback = "LOTTO SPEED I",
-                    DescKey = "graveoverhaul.research.lotto_speed_1.desc",
-                    DescFallback = "Faster decisions: +8% Lotto rate.",
-                    Value = 0.08f, Price = new Dictionary<string, int> { { Plugin.ShardId, 152 } }, X = 0, Y = 0,
-                },
-                new RefineryModDef
-                {
-                    Id = LottoSpeed2, Kind = MachineKind.Lotto, Tier = 2,
-                    NameKey = "graveoverhaul.research.lotto_speed_2.name", NameFallback = "LOTTO SPEED II",
-                    DescKey = "graveoverhaul.research.lotto_speed_2.desc",
-                    DescFallback = "Faster still: another +10% Lotto rate on top of Lotto Speed I.",
-                    Value = 0.10f, Price = new Dictionary<string, int> { { Plugin.ShardId, 101 } }, X = 0, Y = 1, Parents = new[] { LottoSpeed1 },
-                },
+                new RefineryModDef(LottoSpeed1, MachineKind.Lotto,
+                    "LOTTO SPEED I",
+                    "Faster decisions: +8% Lotto rate.",
+                    col: 0, row: 0, parents: null,
+                    price: new Dictionary<string, int> { { Plugin.ShardId, 152 } },
+                    value: 0.08f),
+                new RefineryModDef(LottoSpeed2, MachineKind.Lotto,
+                    "LOTTO SPEED II",
+                    "Faster still: another +10% Lotto rate on top of Lotto Speed I.",
+                    col: 1, row: 0, parents: new[] { LottoSpeed1 },
+                    price: new Dictionary<string, int> { { Plugin.ShardId, 101 } },
+                    value: 0.10f),
             } },
 
             { MachineKind.Laser, new[]
             {
-                new RefineryModDef
-                {
-                    Id = LaserFocus1, Kind = MachineKind.Laser, Tier = 1,
-                    NameKey = "graveoverhaul.research.laser_focus_1.name", NameFallback = "LASER FOCUS I",
-                    DescKey = "graveoverhaul.research.laser_focus_1.desc",
-                    DescFallback = "Tighter beam: +0.15 added to every sellable rock's heat on hit.",
-                    Value = 0.15f, Price = new Dictionary<string, int> { { Plugin.ShardId, 152 } }, X = 0, Y = 0,
-                },
-                new RefineryModDef
-                {
-                    Id = LaserFocus2, Kind = MachineKind.Laser, Tier = 2,
-                    NameKey = "graveoverhaul.research.laser_focus_2.name", NameFallback = "LASER FOCUS II",
-                    DescKey = "graveoverhaul.research.laser_focus_2.desc",
-                    DescFallback = "Two beams in one: another +0.15 heat on top of Laser Focus I.",
-                    Value = 0.15f, Price = new Dictionary<string, int> { { Plugin.ShardId, 352 } }, X = 0, Y = 1, Parents = new[] { LaserFocus1 },
-                },
+                new RefineryModDef(LaserFocus1, MachineKind.Laser,
+                    "LASER FOCUS I",
+                    "Tighter beam: +0.15 added to every sellable rock's heat on hit.",
+                    col: 0, row: 0, parents: null,
+                    price: new Dictionary<string, int> { { Plugin.ShardId, 152 } },
+                    value: 0.15f),
+                new RefineryModDef(LaserFocus2, MachineKind.Laser,
+                    "LASER FOCUS II",
+                    "Two beams in one: another +0.15 heat on top of Laser Focus I.",
+                    col: 1, row: 0, parents: new[] { LaserFocus1 },
+                    price: new Dictionary<string, int> { { Plugin.ShardId, 352 } },
+                    value: 0.15f),
             } },
 
             { MachineKind.Tagger, new[]
             {
-                new RefineryModDef
-                {
-                    // Applies only to tagged rocks, and is added in the same laser patch as Laser
-                    // Focus.
-                    Id = IgniterHeat1, Kind = MachineKind.Tagger, Tier = 1,
-                    NameKey = "graveoverhaul.research.igniter_heat_1.name", NameFallback = "IGNITER HEAT I",
-                    DescKey = "graveoverhaul.research.igniter_heat_1.desc",
-                    DescFallback = "Hotter flame: +0.26 added to a held rock's heat on hit.",
-                    Value = 0.26f, Price = new Dictionary<string, int> { { Plugin.ShardId, 364 } }, X = 0, Y = 0,
-                },
+                // Applies only to tagged rocks, and is added in the same laser patch as Laser
+                // Focus.
+                new RefineryModDef(IgniterHeat1, MachineKind.Tagger,
+                    "IGNITER HEAT I",
+                    "Hotter flame: +0.26 added to a held rock's heat on hit.",
+                    col: 0, row: 0, parents: null,
+                    price: new Dictionary<string, int> { { Plugin.ShardId, 364 } },
+                    value: 0.26f),
             } },
         };
 

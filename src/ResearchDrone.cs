@@ -135,7 +135,7 @@ namespace GraveOverhaul
         /// <summary>
         /// A respec from the panel always persists.
         /// </summary>
-        public override void Respec(GameState gs) { DroneModState.Respec(gs, persist: true); }
+        public override void Respec(GameState gs) { DroneModState.Respec(gs, save: true); }
         public override void Subscribe(Action handler) { DroneModState.Changed += handler; }
         public override void Unsubscribe(Action handler) { DroneModState.Changed -= handler; }
         private static Color RoleColour(DroneRole role)

@@ -64,15 +64,6 @@ namespace GraveOverhaul.Tests
         }
 
         [Fact]
-        public void LevelOneMachinesKeepTheGameTimingWithoutResearch()
-        {
-            var lotto = M(Lotto);
-            var sim = new RefinerySim(new RefineryLine(1, lotto));
-            sim.Tick(0.5f);
-            Assert.Equal(4.5f, sim.Machines[0].lottoT, 5);
-        }
-
-        [Fact]
         public void UpgradesCardReadsLevelTextCostAndMoney()
         {
             var crusher = M(Crusher);

@@ -37,7 +37,6 @@ namespace UnityEngine.UIElements
         private readonly List<VisualElement> _children = new List<VisualElement>();
         private readonly List<(Type type, Action<EventBase> run, bool trickle)> _callbacks =
             new List<(Type, Action<EventBase>, bool)>();
-        private readonly HashSet<string> _classes = new HashSet<string>();
         private readonly HashSet<int> _captured = new HashSet<int>();
 
         public VisualElement()
@@ -116,7 +115,8 @@ namespace UnityEngine.UIElements
 
         public VisualElement Q(string name = null) => Q<VisualElement>(name);
 
-        public void AddToClassList(string className) => _classes.Add(className);
+        // No style sheets here, so a class changes nothing.
+        public void AddToClassList(string className) { }
         public void SetEnabled(bool value) => enabledSelf = value;
         public void MarkDirtyRepaint() { }
         public virtual bool ContainsPoint(Vector2 localPoint) => contentRect.Contains(localPoint);

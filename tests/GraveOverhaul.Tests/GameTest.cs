@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using GraveyardOrbit;
 using GraveyardOrbit.UI;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
@@ -36,6 +37,13 @@ namespace GraveOverhaul.Tests
 
         /// <summary>What the plugin's start printed.</summary>
         protected static string StartLog => Started.Value;
+
+        /// <summary>Writes this profile to the save file and loads it as the live game.</summary>
+        protected void LoadSave(JObject profile)
+        {
+            File.WriteAllText(SavePath, profile.ToString());
+            GameState.I = new GameState(SavePath);
+        }
 
         protected static Machine M(MachineKind kind, int level = 1, int lane = 0) =>
             new Machine { kind = kind, level = level, lane = lane };

@@ -28,8 +28,7 @@ namespace GraveOverhaul.Tests
         private void Load(JObject profile, params JObject[] drones)
         {
             profile["drones"] = new JArray(drones);
-            File.WriteAllText(SavePath, profile.ToString());
-            GameState.I = new GameState(SavePath);
+            LoadSave(profile);
         }
 
         // ---------- quotas ----------

@@ -18,8 +18,7 @@ namespace GraveOverhaul.Tests
         /// <summary>Loads a save whose profile owns these ids.</summary>
         private void Own(params object[] ids)
         {
-            File.WriteAllText(SavePath, new JObject { ["refinery_mods"] = new JObject { ["owned"] = new JArray(ids) } }.ToString());
-            GameState.I = new GameState(SavePath);
+            LoadSave(new JObject { ["refinery_mods"] = new JObject { ["owned"] = new JArray(ids) } });
         }
 
         private RefineryScreen OpenPanel()

@@ -65,7 +65,7 @@ namespace GraveOverhaul
                     // taken is a fraction shown as a whole percent, so 0.42 is shown as "42".
                     evLabel.text = Loc.F("graveoverhaul.refinery.ev_readout",
                         "EXPECTED ×{mult} · KEEPING {pct}%",
-                        ("mult", ev.ToString("0.00")), ("pct", (taken * 100f).ToString("0")));
+                        ("mult", ev.ToString("0.00", Loc.Culture)), ("pct", (taken * 100f).ToString("0")));
                 });
             }
         }

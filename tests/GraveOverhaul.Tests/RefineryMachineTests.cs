@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using System.Linq;
 using GraveyardOrbit;
 using GraveyardOrbit.ColourRules;
@@ -18,6 +20,17 @@ namespace GraveOverhaul.Tests
             var screen = new RefineryScreen(Ui);
             screen.BuildPage();
             return screen;
+        }
+
+        /// <summary>Reads a text while the machine's own culture writes decimals with a comma.</summary>
+        private static string OnCommaMachine(Func<string> read)
+        {
+            CultureInfo was = CultureInfo.CurrentCulture;
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            CultureInfo.CurrentCulture = comma;
+            try { return read(); }
+            finally { CultureInfo.CurrentCulture = was; }
         }
 
         // ---------- machine levels ----------
@@ -236,6 +249,8 @@ namespace GraveOverhaul.Tests
             Assert.Equal("LV 1 · 1/S · SENDS THE ROCK AROUND FOR A SECOND PASS, FROM ANY SOCKET",
                 RefineryScreen.Numbers(M(Refinery)));
             Assert.Equal("LV 2 · 6/S · CAPPED AT ×5 (×8.5 IF SPLIT FIRST)", RefineryScreen.Numbers(M(Laser, 2)));
+            // The game is in English, so a machine that writes decimals with a comma changes nothing.
+            Assert.Equal("LV 2 · 6/S · CAPPED AT ×5 (×8.5 IF SPLIT FIRST)", OnCommaMachine(() => RefineryScreen.Numbers(M(Laser, 2))));
             Assert.Equal("LV 1 · 1/S", RefineryScreen.Numbers(M(Press)));
         }
 
@@ -252,6 +267,7 @@ namespace GraveOverhaul.Tests
             screen.Refresh();
             // 2.5 rocks a second, 75% red: 3 hits a second give red rocks 1.6 hits each.
             Assert.Equal("EXPECTED ×2.20 · KEEPING 75%", ((Label)top[2]).text);
+            Assert.Equal("EXPECTED ×2.20 · KEEPING 75%", OnCommaMachine(() => { screen.Refresh(); return ((Label)top[2]).text; }));
         }
 
         [Fact]

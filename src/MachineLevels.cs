@@ -86,7 +86,7 @@ namespace GraveOverhaul
         public static int PriceFor(MachineKind kind, int currentLevel)
         {
             // Only levels 1 and 2 have a next price. At Max, or below 1, the price is 0.
-            if (currentLevel < 1 || currentLevel > 2) return 0;
+            if (currentLevel < 1 || currentLevel >= Max) return 0;
             int[] p;
             return Prices.TryGetValue(kind, out p) ? p[currentLevel - 1] : 0;
         }

@@ -14,7 +14,7 @@ namespace GraveOverhaul
         private static void Postfix(ref float __result)
         {
             // Adds the owned research value on top of whatever radius the game computes.
-            __result += DroneModCatalog.OwnedValue("miner_radius_1");
+            __result += DroneModCatalog.OwnedValue(DroneModCatalog.MinerRadius1);
         }
     }
     [HarmonyPatch(typeof(DroneCatalog), nameof(DroneCatalog.BankRuns))]
@@ -23,7 +23,7 @@ namespace GraveOverhaul
         private static void Postfix(ref int __result)
         {
             // The research value is a float and is rounded to whole runs, e.g. 1.6 adds 2.
-            __result += Mathf.RoundToInt(DroneModCatalog.OwnedValue("hauler_runs_1", "hauler_runs_2"));
+            __result += Mathf.RoundToInt(DroneModCatalog.OwnedValue(DroneModCatalog.HaulerRuns1, DroneModCatalog.HaulerRuns2));
         }
     }
     [HarmonyPatch(typeof(DroneCatalog), nameof(DroneCatalog.SeekerPingSecs), MethodType.Getter)]
@@ -32,7 +32,7 @@ namespace GraveOverhaul
         internal const float MinPingSecs = 2f;
         private static void Postfix(ref float __result)
         {
-            float cut = DroneModCatalog.OwnedValue("seeker_ping_1");
+            float cut = DroneModCatalog.OwnedValue(DroneModCatalog.SeekerPing1);
             if (cut <= 0f) return;
             // The cut never takes the interval below MinPingSecs, and it never raises an interval
             // that is already under it. A 5s interval with a 4s cut gives 2s. A 1.5s interval with

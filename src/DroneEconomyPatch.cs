@@ -143,13 +143,13 @@ namespace GraveOverhaul
             {
                 // The parameterless RepairPrice() is swapped for RepairPriceFor(argument 1). This
                 // relies on BuildIdentity's first parameter being the DroneData.
-                if (CodeInstructionExtensions.Calls(inst, vanilla))
+                if (inst.Calls(vanilla))
                 {
                     var arg = new CodeInstruction(OpCodes.Ldarg_1);
                     // Labels and exception blocks move to the new first instruction, so jumps that
                     // aimed at the old call land at the start of the replacement.
-                    CodeInstructionExtensions.MoveLabelsFrom(arg, inst);
-                    CodeInstructionExtensions.MoveBlocksFrom(arg, inst);
+                    arg.MoveLabelsFrom(inst);
+                    arg.MoveBlocksFrom(inst);
                     yield return arg;
                     yield return new CodeInstruction(OpCodes.Call, replacement);
                     replaced++;

@@ -470,7 +470,7 @@ namespace GraveOverhaul
                 // A new, longer array replaces the field's value, and the existing entries are
                 // copied over in order.
                 RefineryLine.TierDef[] tiers = new RefineryLine.TierDef[old.Length + 1];
-                System.Array.Copy(old, tiers, old.Length);
+                Array.Copy(old, tiers, old.Length);
                 tiers[old.Length] = new RefineryLine.TierDef { lanes = 4, sockets = 10, scale = 0.4f,
                     price = 2400, name = "A FOURTH LANE (MODDED)" };
                 field.SetValue(null, tiers);

@@ -197,7 +197,7 @@ namespace GraveOverhaul
         public static IReadOnlyList<RefineryModDef> For(MachineKind kind)
         {
             // An empty array for kinds without nodes lets callers loop without a null check.
-            return Nodes.TryGetValue(kind, out RefineryModDef[] defs) ? defs : (IReadOnlyList<RefineryModDef>)new RefineryModDef[0];
+            return Nodes.TryGetValue(kind, out RefineryModDef[] defs) ? defs : new RefineryModDef[0];
         }
     }
 
@@ -215,7 +215,7 @@ namespace GraveOverhaul
         public const string RootKey = "refinery_mods";
 
         // The owned array last read, so repeated queries don't rebuild the owned set.
-        private static Newtonsoft.Json.Linq.JArray _cachedArray;
+        private static JArray _cachedArray;
         /// <summary>
         /// Starts false so the first query always reads the profile.
         /// </summary>

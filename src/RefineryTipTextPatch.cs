@@ -33,7 +33,7 @@ namespace GraveOverhaul
                     // The cap figures are never hardcoded: both are read from LaserCaps at hover time.
                     __result += " · " + Loc.F("graveoverhaul.refinery.tip_laser_cap",
                         "CAPPED AT ×{cap} (×{split} IF SPLIT FIRST)",
-                        ("cap", (object)LaserCaps.ReadNormal().ToString("0.#", Loc.Culture)), ("split", (object)LaserCaps.ReadSplit().ToString("0.#", Loc.Culture)));
+                        ("cap", LaserCaps.ReadNormal().ToString("0.#", Loc.Culture)), ("split", LaserCaps.ReadSplit().ToString("0.#", Loc.Culture)));
                 }
             }
             catch (Exception e)

@@ -308,22 +308,22 @@ namespace GraveOverhaul
             _holdTick = _viewport.schedule.Execute(() => SafeExec.Run(L("hold tick"), HoldTick)).Every(16);
 
             AttachPanZoom();
-            GraveyardOrbit.UI.PadNav.SetModalBack(_scrim, () => SafeExec.Run(L("pad back"), Close));
+            PadNav.SetModalBack(_scrim, () => SafeExec.Run(L("pad back"), Close));
             host.Add(_scrim);
             _scrim.BringToFront();
 
             _tree.Subscribe(OnChanged);
             _tokenSig  = TokenSig();
-            _padSig    = GraveyardOrbit.UI.PadNav.Active;
+            _padSig    = PadNav.Active;
 
             // Shard balances and the switch between pad and mouse raise no tree event. The poll
             // restyles when either changes, because both alter node states and card text.
             _poll = _scrim.schedule.Execute(() => SafeExec.Run(L("shard poll"), () =>
             {
                 var sig = TokenSig();
-                if (sig == _tokenSig && GraveyardOrbit.UI.PadNav.Active == _padSig) return;
+                if (sig == _tokenSig && PadNav.Active == _padSig) return;
                 _tokenSig = sig;
-                _padSig = GraveyardOrbit.UI.PadNav.Active;
+                _padSig = PadNav.Active;
                 RefreshAll();
             })).Every(300);
 
@@ -333,15 +333,15 @@ namespace GraveOverhaul
                 ?? _order.FirstOrDefault(n => StateOf(n.def) != NodeState.Owned)
                 ?? _order.FirstOrDefault();
             RefreshAll();
-            if (GraveyardOrbit.UI.PadNav.Active)
+            if (PadNav.Active)
             {
                 // Focus waits 30 ms for the scrim to reach the panel and lay out, and is skipped
                 // if the panel closed meanwhile.
                 _scrim.schedule.Execute(() => SafeExec.Run(L("pad focus"), () =>
                 {
                     if (_closed) return;
-                    var f = first?.glyph ?? (VisualElement) _closeChip;
-                    if (f != null) GraveyardOrbit.UI.PadNav.FocusOn(f);
+                    var f = first?.glyph ?? _closeChip;
+                    if (f != null) PadNav.FocusOn(f);
                 })).StartingIn(30);
             }
         }
@@ -513,7 +513,7 @@ namespace GraveOverhaul
             // Value text is drawn only when no icon could be resolved.
             if (!nv.glyph.HasIcon)
             {
-                nv.value = MetaUi.Center(MetaUi.Text(_tree.ValueText(d), MetaUi.Face.Label, Mathf.Round(9.3f), InkC, 0f, false));
+                nv.value = MetaUi.Center(MetaUi.Text(_tree.ValueText(d), MetaUi.Face.Label, 9f, InkC, 0f, false));
                 nv.value.style.position = Position.Absolute;
                 nv.value.style.left = 0;
                 nv.value.style.right = 0;
@@ -590,8 +590,7 @@ namespace GraveOverhaul
             side.style.top = 16;
             side.style.width = 330;
 
-            Label unused;
-            _closeChip = MakeChip(Loc.T("common.words.close", "CLOSE"), Close, out unused);
+            _closeChip = MakeChip(Loc.T("common.words.close", "CLOSE"), Close, out _);
             side.Add(_closeChip);
 
             var labelsChip = MakeChip(ModTreeScreen.LabelsButtonText(), () =>
@@ -602,7 +601,7 @@ namespace GraveOverhaul
             labelsChip.style.marginTop = 8;
             side.Add(labelsChip);
 
-            _respecChip = MakeChip(Loc.T("station.mods.respec", "RESPEC"), AskRespec, out unused);
+            _respecChip = MakeChip(Loc.T("station.mods.respec", "RESPEC"), AskRespec, out _);
             _respecChip.name = "go-research-respec";
             _respecChip.style.marginTop = 8;
             side.Add(_respecChip);
@@ -1626,7 +1625,7 @@ namespace GraveOverhaul
                         // first node.
                         var target = _order.FirstOrDefault(n => StateOf(n.def) == NodeState.Affordable)
                             ?? _order.FirstOrDefault();
-                        var focus = target?.glyph ?? (VisualElement)_closeChip;
+                        var focus = target?.glyph ?? _closeChip;
                         if (focus != null) PadNav.FocusOn(focus);
                     }
                 }));
@@ -1818,7 +1817,7 @@ namespace GraveOverhaul
                 case NodeState.Affordable:
                     line = PadNav.Active
                         ? Loc.F("station.mods.tip_hold_pad", "Hold {button} to research",
-                            new (string, object)[] { ("button", (object)PadNav.Word("button_a")) })
+                            ("button", PadNav.Word("button_a")))
                         : Loc.T("station.mods.tip_hold_mouse", "Hold left click to research");
                     lineColour = Green;
                     break;
@@ -1922,11 +1921,9 @@ namespace GraveOverhaul
                 int missing = kv.Value - ColourTokens.Balance(kv.Key);
                 if (missing > 0)
                 {
-                    lines.Add(Loc.F("station.mods.tip_need_more", "Need {n} more {shards}", new (string, object)[]
-                    {
-                        ("n", (object)missing),
-                        ("shards", (object)(missing == 1 ? ColourTokens.Name(kv.Key) : ColourTokens.NamePlural(kv.Key))),
-                    }));
+                    lines.Add(Loc.F("station.mods.tip_need_more", "Need {n} more {shards}",
+                        ("n", missing),
+                        ("shards", missing == 1 ? ColourTokens.Name(kv.Key) : ColourTokens.NamePlural(kv.Key))));
                 }
             }
             return string.Join("\n", lines);
@@ -1942,7 +1939,7 @@ namespace GraveOverhaul
                 .FirstOrDefault(n => !string.IsNullOrEmpty(n));
             if (parent != null)
                 return Loc.F("graveoverhaul.research.ui.tip_locked", "Locked · research {parent} first",
-                    new (string, object)[] { ("parent", (object)parent) });
+                    ("parent", parent));
 
             string why;
             _tree.CanBuy(d.Id, out why);

@@ -11,13 +11,13 @@ namespace GraveOverhaul
     /// first. Chunks on other lanes keep their slots.
     /// </summary>
     [HarmonyPatch(typeof(RefinerySim), nameof(RefinerySim.Tick))]
-    internal static class LaserSmallestFirstPatch
+    internal static class LaserLargestFirstPatch
     {
         private static readonly FieldInfo ChunksField =
             AccessTools.Field(typeof(RefinerySim), "_chunks");
         private static void Prefix(RefinerySim __instance)
         {
-            SafeExec.Run("Laser smallest-first reorder", () =>
+            SafeExec.Run("Laser largest-first reorder", () =>
             {
                 var chunks = ChunksField.GetValue(__instance) as List<RefinerySim.Chunk>;
                 if (chunks == null || chunks.Count < 2) return;

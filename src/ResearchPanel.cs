@@ -443,7 +443,7 @@ namespace GraveOverhaul
                 _board.Add(label);
             }
 
-            var top = MetaUi.Center(MetaUi.Text(_tree.HubTop, MetaUi.Face.Heading, 22f, InkC, 3.08f, false));
+            var top = MetaUi.Center(MetaUi.Text(_tree.HubTop, MetaUi.Face.Heading, 22f, Ink, 3.08f, false));
             CentreAt(top, B(new Vector2(0f, -10f)));
             FitHub(top);
             _board.Add(top);
@@ -513,7 +513,7 @@ namespace GraveOverhaul
             // Value text is drawn only when no icon could be resolved.
             if (!nv.glyph.HasIcon)
             {
-                nv.value = MetaUi.Center(MetaUi.Text(_tree.ValueText(d), MetaUi.Face.Label, 9f, InkC, 0f, false));
+                nv.value = MetaUi.Center(MetaUi.Text(_tree.ValueText(d), MetaUi.Face.Label, 9f, Ink, 0f, false));
                 nv.value.style.position = Position.Absolute;
                 nv.value.style.left = 0;
                 nv.value.style.right = 0;
@@ -523,7 +523,7 @@ namespace GraveOverhaul
                 nv.glyph.Add(nv.value);
             }
 
-            nv.name = MetaUi.Text(d.Name, MetaUi.Face.Strong, 15f, InkC, 0f, true);
+            nv.name = MetaUi.Text(d.Name, MetaUi.Face.Strong, 15f, Ink, 0f, true);
             nv.name.style.width = 124;
             nv.name.style.unityTextAlign = TextAnchor.UpperCenter;
             nv.name.style.marginTop = 4;
@@ -626,7 +626,7 @@ namespace GraveOverhaul
             var frame = new SlabFrame { Notch = 9f, Stroke = 1.5f, StrokeColor = Edge, FillColor = Panel, TintColor = A(Panel, 0f) };
             frame.Behind(chip);
 
-            label = MetaUi.Text(text, MetaUi.Face.Label, 15f, InkC, 2.5f, false);
+            label = MetaUi.Text(text, MetaUi.Face.Label, 15f, Ink, 2.5f, false);
             chip.Add(label);
 
             void Activate()
@@ -642,14 +642,14 @@ namespace GraveOverhaul
             }));
             chip.RegisterCallback<PointerEnterEvent>(_ => SafeExec.Run(L("chip hover"), () =>
             {
-                frame.StrokeColor = A(InkC, 0.7f);
+                frame.StrokeColor = A(Ink, 0.7f);
                 GraveyardOrbit.Audio.Sfx.Play("swipe_2", 0f);
             }));
             chip.RegisterCallback<PointerLeaveEvent>(_ => SafeExec.Run(L("chip leave"), () => frame.StrokeColor = Edge));
 
             PadNav.Register(chip,
                 () => SafeExec.Run(L("chip pad"), Activate),
-                () => SafeExec.Run(L("chip pad enter"), () => frame.StrokeColor = A(InkC, 0.7f)),
+                () => SafeExec.Run(L("chip pad enter"), () => frame.StrokeColor = A(Ink, 0.7f)),
                 () => SafeExec.Run(L("chip pad leave"), () => frame.StrokeColor = Edge),
                 null, null, null, null, null, null);
             return chip;
@@ -687,7 +687,7 @@ namespace GraveOverhaul
                 icon.style.flexShrink = 0;
                 row.Add(icon);
 
-                var text = MetaUi.Text(_tree.LegendText(shape), MetaUi.Face.Body, 20f, A(InkC, 0.8f), 0f, false);
+                var text = MetaUi.Text(_tree.LegendText(shape), MetaUi.Face.Body, 20f, A(Ink, 0.8f), 0f, false);
                 text.style.marginLeft = 10;
                 // Translated text may outrun the 330-unit side panel, so it is allowed to wrap and
                 // shrink.
@@ -752,7 +752,7 @@ namespace GraveOverhaul
                     row.Add(key);
                 }
 
-                var label = MetaUi.Text(item.text, MetaUi.Face.Label, 19f, A(InkC, 0.85f), 2f, false);
+                var label = MetaUi.Text(item.text, MetaUi.Face.Label, 19f, A(Ink, 0.85f), 2f, false);
                 label.pickingMode = PickingMode.Ignore;
                 label.style.marginLeft = 7;
                 row.Add(label);
@@ -782,7 +782,7 @@ namespace GraveOverhaul
             _tipKind = MetaUi.Text("", MetaUi.Face.Label, 14f, Muted, 3f, false);
             _tipKind.style.flexGrow = 1;
             head.Add(_tipKind);
-            _tipPrice = MetaUi.Text("", MetaUi.Face.Strong, 18f, InkC, 0f, false);
+            _tipPrice = MetaUi.Text("", MetaUi.Face.Strong, 18f, Ink, 0f, false);
             head.Add(_tipPrice);
             card.Add(head);
 
@@ -799,7 +799,7 @@ namespace GraveOverhaul
             _tipTier = MetaUi.Text("", MetaUi.Face.Label, 15f, Muted, 2.5f, false);
             _tipTier.style.flexGrow = 1;
             tierRow.Add(_tipTier);
-            _tipApplies = MetaUi.Text("", MetaUi.Face.Label, 15f, A(InkC, 0.75f), 1.5f, false);
+            _tipApplies = MetaUi.Text("", MetaUi.Face.Label, 15f, A(Ink, 0.75f), 1.5f, false);
             _tipApplies.style.paddingRight = 0;
             tierRow.Add(_tipApplies);
             card.Add(tierRow);
@@ -807,7 +807,7 @@ namespace GraveOverhaul
             _tipRule2 = Rule();
             card.Add(_tipRule2);
 
-            _tipDesc = MetaUi.Text("", MetaUi.Face.Body, 19f, InkC, 0f, true);
+            _tipDesc = MetaUi.Text("", MetaUi.Face.Body, 19f, Ink, 0f, true);
             card.Add(_tipDesc);
 
             var stateRow = new VisualElement { pickingMode = PickingMode.Ignore };
@@ -1453,7 +1453,7 @@ namespace GraveOverhaul
         {
             _sweepEdges.Clear();
             var arm = ArmOf(nv.def);
-            var colour = arm != null ? arm.textColour : InkC;
+            var colour = arm != null ? arm.textColour : Ink;
             var to = B(_web[nv.def.Id]);
             foreach (var parent in ParentsOf(nv.def))
             {
@@ -1609,7 +1609,7 @@ namespace GraveOverhaul
             _holdId = null;
             HideCard();
 
-            TerminalUi.Confirm(_scrim, RespecConfirmName, InkC, _tree.RespecTitle,
+            TerminalUi.Confirm(_scrim, RespecConfirmName, Ink, _tree.RespecTitle,
                 RespecMessage(_tree.PreviewRefund(state)),
                 Loc.T("station.mods.respec_confirm", "RESPEC"),
                 () => SafeExec.Run(L("respec"), () =>
@@ -1751,9 +1751,9 @@ namespace GraveOverhaul
             switch (state)
             {
                 case NodeState.Owned: nameColour = MetaUi.TextTone(tint); break;
-                case NodeState.Affordable: nameColour = InkC; break;
-                case NodeState.Unaffordable: nameColour = Pa(InkC, 0.7f); break;
-                default: nameColour = Pa(InkC, 0.4f); break;
+                case NodeState.Affordable: nameColour = Ink; break;
+                case NodeState.Unaffordable: nameColour = Pa(Ink, 0.7f); break;
+                default: nameColour = Pa(Ink, 0.4f); break;
             }
             nv.name.style.color = nameColour;
 
@@ -1889,7 +1889,7 @@ namespace GraveOverhaul
             if (d.Price.Count == 0)
             {
                 text = Loc.T("station.mods.tip_free", "FREE");
-                colour = InkC;
+                colour = Ink;
                 return;
             }
             if (d.Price.Count == 1)
@@ -1905,11 +1905,11 @@ namespace GraveOverhaul
             foreach (var kv in d.Price)
             {
                 if (sb.Length > 0) sb.Append("   ");
-                bool short_ = st == NodeState.Unaffordable && !ColourTokens.CanAfford(kv.Key, kv.Value);
-                sb.Append(Tint(ColourTokens.Glyph(kv.Key) + " " + kv.Value, short_ ? Crimson : ColourTokens.Colour(kv.Key)));
+                bool isShort = st == NodeState.Unaffordable && !ColourTokens.CanAfford(kv.Key, kv.Value);
+                sb.Append(Tint(ColourTokens.Glyph(kv.Key) + " " + kv.Value, isShort ? Crimson : ColourTokens.Colour(kv.Key)));
             }
             text = sb.ToString();
-            colour = InkC;
+            colour = Ink;
         }
 
         private static string Shortfall(IResearchNode d)
@@ -2055,7 +2055,7 @@ namespace GraveOverhaul
         private static readonly Color Panel2 = MetaUi.Hex(0x0C1322);
         private static readonly Color Edge = MetaUi.Hex(0x22314F);
         private static readonly Color Divider = MetaUi.Hex(0x141C32);
-        private static readonly Color InkC = MetaUi.Hex(0xDBE2F0);
+        private static readonly Color Ink = MetaUi.Hex(0xDBE2F0);
         private static readonly Color Muted = MetaUi.Hex(0x7D8AAB);
         private static readonly Color Crimson = MetaUi.Hex(0xED1751);
         private static readonly Color Green = MetaUi.Hex(0x46C26E);
@@ -2167,12 +2167,12 @@ namespace GraveOverhaul
 
         private sealed class ResearchGlyph : VisualElement
         {
-            private readonly float _s;
+            private readonly float _radius;
             private readonly ResearchShape _shape;
             private readonly object _icon;
             private readonly string _log;
             private bool _hover;
-            private NodeState _st = NodeState.Locked;
+            private NodeState _state = NodeState.Locked;
             private float _fillK = 1f;
 
             public Color Tint { get; }
@@ -2195,7 +2195,7 @@ namespace GraveOverhaul
             public ResearchGlyph(float radius, ResearchShape shape, string icon, Color tint, string log)
             {
                 _log = log;
-                _s = radius;
+                _radius = radius;
                 _shape = shape;
                 _icon = GameIcons.Get(icon);
                 Tint = tint;
@@ -2205,8 +2205,8 @@ namespace GraveOverhaul
 
             public void Set(NodeState st, bool hover)
             {
-                if (st == _st && hover == _hover) return;
-                _st = st;
+                if (st == _state && hover == _hover) return;
+                _state = st;
                 _hover = hover;
                 MarkDirtyRepaint();
             }
@@ -2215,7 +2215,7 @@ namespace GraveOverhaul
             {
                 // The hit area is a circle of radius + 4 whatever the shape: 33 units for a column
                 // 0 node.
-                return (localPoint - contentRect.center).sqrMagnitude <= (_s + 4f) * (_s + 4f);
+                return (localPoint - contentRect.center).sqrMagnitude <= (_radius + 4f) * (_radius + 4f);
             }
 
             private void Draw(MeshGenerationContext ctx)
@@ -2227,12 +2227,12 @@ namespace GraveOverhaul
                     var p = ctx.painter2D;
                     var centre = rect.center;
                     var tint = Tint;
-                    bool owned = _st == NodeState.Owned;
+                    bool owned = _state == NodeState.Owned;
                     bool filling = owned && _fillK < 1f;
 
                     // While filling, the base stays unfilled so the growing shape shows over it.
-                    p.fillColor = owned && !filling ? tint : _st == NodeState.Locked ? ResearchPanel.WebBg : ResearchPanel.Panel2;
-                    ResearchPanel.ShapePath(p, centre, _shape, _s);
+                    p.fillColor = owned && !filling ? tint : _state == NodeState.Locked ? ResearchPanel.WebBg : ResearchPanel.Panel2;
+                    ResearchPanel.ShapePath(p, centre, _shape, _radius);
                     p.Fill(FillRule.NonZero);
 
                     // The shape grows as 1 + 2.2k³ + 1.2k² with k = fill − 1. It is 0 at fill 0,
@@ -2243,20 +2243,20 @@ namespace GraveOverhaul
                         float k = _fillK - 1f;
                         float grow = 1f + 2.2f * k * k * k + 1.2f * k * k;
                         p.fillColor = Color.Lerp(Color.white, tint, _fillK);
-                        ResearchPanel.ShapePath(p, centre, _shape, _s * Mathf.Clamp(grow, 0f, 1.08f));
+                        ResearchPanel.ShapePath(p, centre, _shape, _radius * Mathf.Clamp(grow, 0f, 1.08f));
                         p.Fill(FillRule.NonZero);
                     }
 
                     var stroke = owned ? tint
-                        : _st == NodeState.Affordable ? MetaUi.Light(tint)
-                        : _st == NodeState.Unaffordable ? ResearchPanel.Pa(tint, 0.6f)
+                        : _state == NodeState.Affordable ? MetaUi.Light(tint)
+                        : _state == NodeState.Unaffordable ? ResearchPanel.Pa(tint, 0.6f)
                         : ResearchPanel.Pa(tint, 0.3f);
                     if (_hover) stroke = Color.Lerp(stroke, Color.white, 0.6f);
                     p.lineWidth = 2.5f + (_hover ? 0.8f : 0f);
                     p.strokeColor = stroke;
                     p.lineJoin = LineJoin.Miter;
                     p.lineCap = LineCap.Butt;
-                    ResearchPanel.ShapePath(p, centre, _shape, _s);
+                    ResearchPanel.ShapePath(p, centre, _shape, _radius);
                     p.Stroke();
 
                     if (_icon != null)
@@ -2265,8 +2265,8 @@ namespace GraveOverhaul
                         // The icon is dark over an owned fill, and light while the fill is still
                         // under half.
                         p.strokeColor = !owned
-                            ? (_st == NodeState.Affordable ? MetaUi.Light(tint)
-                                : _st == NodeState.Unaffordable ? ResearchPanel.Pa(tint, 0.7f)
+                            ? (_state == NodeState.Affordable ? MetaUi.Light(tint)
+                                : _state == NodeState.Unaffordable ? ResearchPanel.Pa(tint, 0.7f)
                                 : ResearchPanel.Pa(tint, 0.35f))
                             : (filling && _fillK < 0.5f ? MetaUi.Light(tint) : ResearchPanel.DarkInk);
                         p.lineJoin = LineJoin.Round;
@@ -2376,7 +2376,7 @@ namespace GraveOverhaul
                     p.Fill(FillRule.NonZero);
 
                     p.lineWidth = 2f;
-                    p.strokeColor = ResearchPanel.Pa(ResearchPanel.InkC, 0.4f);
+                    p.strokeColor = ResearchPanel.Pa(ResearchPanel.Ink, 0.4f);
                     p.BeginPath();
                     p.Arc(centre, ResearchPanel.HubR, 0f, 360f);
                     p.ClosePath();

@@ -271,7 +271,7 @@ namespace GraveOverhaul
         /// Builds a drone through the DroneData(JObject) constructor. Dials missing from levels
         /// start at 0.
         /// </summary>
-        public static DroneData MakeTestDrone(DroneRole role,
+        public static DroneData MakeProbeDrone(DroneRole role,
             IDictionary<DroneDial, int> levels = null)
         {
             var lv = new JObject();
@@ -301,11 +301,11 @@ namespace GraveOverhaul
         {
             foreach (DroneRole role in DroneCatalog.Roles)
             {
-                DroneData bare = MakeTestDrone(role);
+                DroneData bare = MakeProbeDrone(role);
                 var mid = new Dictionary<DroneDial, int>();
                 foreach (DroneDial dial in DroneCatalog.DialsOf(role))
                     mid[dial] = 2;
-                DroneData full = MakeTestDrone(role, mid);
+                DroneData full = MakeProbeDrone(role, mid);
 
                 Plugin.Log.LogInfo(
                     $"DroneEconomy probe {role}: buy={DroneEconomy.BuyPrice(role).Money} (want {BuyFor(role)})");

@@ -31,11 +31,11 @@ namespace GraveOverhaul
                 {
                     // The readout goes in the same parent as the haul-rate label. Without that
                     // label no readout is built, and Refresh then skips the screen.
-                    var hauler = ((Label)HaulRateField.GetValue(__instance))?.parent;
-                    if (hauler == null) return;
+                    var rateRow = ((Label)HaulRateField.GetValue(__instance))?.parent;
+                    if (rateRow == null) return;
                     var evLabel = new Label("") { pickingMode = PickingMode.Ignore };
                     evLabel.AddToClassList("rl-top__rate");
-                    hauler.Add(evLabel);
+                    rateRow.Add(evLabel);
                     // Add throws on an existing key, so the old entry is removed first and a
                     // rebuilt page replaces its label.
                     EvLabels.Remove(__instance);

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace GraveOverhaul.Tests
 {
-    /// <summary>The quota rebalance, drone prices and blurbs, and Drone Research (J22 to J27).</summary>
+    /// <summary>The quota rebalance, drone prices and blurbs, and Drone Research.</summary>
     public class QuotaDroneTests : GameTest
     {
         private static JObject DroneJson(DroneRole role, bool knockedOut, params (DroneDial dial, int level)[] levels) =>

@@ -11,7 +11,7 @@ using CardKind = GraveyardOrbit.UI.RefineryScreen.CardKind;
 
 namespace GraveOverhaul.Tests
 {
-    /// <summary>Machine levels, lasers, caps and texts, and the fourth tier (J2 to J17).</summary>
+    /// <summary>Machine levels, lasers, caps and texts, and the fourth tier.</summary>
     public class RefineryMachineTests : GameTest
     {
         private RefineryScreen Screen(params Machine[] machines)

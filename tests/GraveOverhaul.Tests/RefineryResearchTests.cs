@@ -10,7 +10,7 @@ using static GraveyardOrbit.MachineKind;
 
 namespace GraveOverhaul.Tests
 {
-    /// <summary>Refinery Research: buying, owning and respeccing, its effects, the key and the panel (J18 to J21).</summary>
+    /// <summary>Refinery Research: buying, owning and respeccing, its effects, the key and the panel.</summary>
     public class RefineryResearchTests : GameTest
     {
         private const string Shard = "tok_shard";
